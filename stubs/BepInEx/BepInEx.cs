@@ -64,7 +64,8 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly Dictionary<string, string> _read = new Dictionary<string, string>();
-        private readonly List<Func<string[]>> _bound = new List<Func<string[]>>();
+        private readonly List<(string Section, string Key, string Description, string Default, Func<string> Value)> _bound =
+            new List<(string, string, string, string, Func<string>)>();
 
         public ConfigFile(string path)
         {
@@ -90,12 +91,8 @@ namespace BepInEx.Configuration
                 catch (FormatException) { }
             }
             var entry = new ConfigEntry<T>(value);
-            _bound.Add(() => new[]
-            {
-                section, key, description,
-                Convert.ToString(defaultValue, CultureInfo.InvariantCulture),
-                Convert.ToString(entry.Value, CultureInfo.InvariantCulture),
-            });
+            _bound.Add((section, key, description, Convert.ToString(defaultValue, CultureInfo.InvariantCulture),
+                () => Convert.ToString(entry.Value, CultureInfo.InvariantCulture)));
             Save();
             return entry;
         }
@@ -103,12 +100,12 @@ namespace BepInEx.Configuration
         private void Save()
         {
             var text = new StringBuilder();
-            foreach (var group in _bound.Select(b => b()).GroupBy(e => e[0]))
+            foreach (var group in _bound.GroupBy(e => e.Section))
             {
                 text.Append('[').Append(group.Key).Append("]\n\n");
-                foreach (string[] e in group)
-                    text.Append("## ").Append(e[2]).Append("\n# Default value: ").Append(e[3]).Append('\n')
-                        .Append(e[1]).Append(" = ").Append(e[4]).Append("\n\n");
+                foreach (var e in group)
+                    text.Append("## ").Append(e.Description).Append("\n# Default value: ").Append(e.Default).Append('\n')
+                        .Append(e.Key).Append(" = ").Append(e.Value()).Append("\n\n");
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
             File.WriteAllText(_path, text.ToString());

@@ -129,7 +129,6 @@ namespace JunkBuyer.Tests
             Assert.Equal(3, Count(World.SellChest, "TrophyBoar"));
             Assert.Equal(10, Count(World.SellChest, "Coins"));
             Assert.EndsWith("Не принято: Трофей: вепрь — лимит до сброса исчерпан.", LastMessage);
-
         }
 
         [Fact]
