@@ -40,17 +40,7 @@ namespace JunkBuyer
         {
             Log = Logger;
             Enabled = Config.Bind("General", "Enabled", true, "Скупщик в Чертоге славы.");
-            Catalog = Config.Bind("Sell", "Catalog",
-                "Resin:1, LeatherScraps:1, Feathers:1, TrophyBoar:5, TrophyDeer:5, TrophyNeck:5, "
-                + "BoneFragments:2, GreydwarfEye:2, AncientSeed:2, "
-                + "TrophyGreydwarf:10, TrophyGreydwarfBrute:10, TrophyGreydwarfShaman:10, TrophySkeleton:10, TrophyForestTroll:10, "
-                + "Entrails:3, WitheredBone:3, Bloodbag:3, Ooze:3, Guck:3, "
-                + "TrophyDraugr:15, TrophyDraugrElite:15, TrophyBlob:15, TrophyLeech:15, TrophySurtling:15, TrophyWraith:15, TrophyAbomination:15, "
-                + "FreezeGland:4, TrophyWolf:20, TrophyFenring:20, TrophyHatchling:20, TrophyCultist:20, TrophySGolem:20, TrophyUlv:20, "
-                + "Needle:5, TrophyDeathsquito:25, TrophyGoblin:25, TrophyGoblinBrute:25, TrophyGoblinShaman:25, TrophyLox:25, TrophyGrowth:25, "
-                + "Mandible:6, RoyalJelly:6, TrophySeeker:30, TrophySeekerBrute:30, TrophyTick:30, TrophyGjall:30, TrophyHare:30, TrophyDvergr:30, "
-                + "CharredBone:8, TrophyCharredMelee:40, TrophyCharredArcher:40, TrophyCharredMage:40, TrophyAsksvin:40, TrophyVolture:40, "
-                + "TrophyFallenValkyrie:40, TrophyMorgen:40, TrophyBonemawSerpent:40",
+            Catalog = Config.Bind("Sell", "Catalog", PriceList.Default,
                 "Предмет:цена в монетах через запятую — явные цены, они важнее остальных правил.");
             Excluded = Config.Bind("Sell", "Excluded", PriceList.DefaultExcluded,
                 "Имена предметов через запятую, которые скупка не берёт (монеты, металлы, трофеи боссов).");
