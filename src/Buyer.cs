@@ -104,8 +104,8 @@ internal static class Buyer
         }
 
         var stalls = Stall.Find();
-        var haveSell = stalls.TryGetValue("buyer.chest.sell", out var sell);
-        var haveSalvage = stalls.TryGetValue("buyer.chest.salvage", out var salvage);
+        var haveSell = stalls.TryGetValue(BuyerRoles.SellChest, out var sell);
+        var haveSalvage = stalls.TryGetValue(BuyerRoles.SalvageChest, out var salvage);
         if (!haveSell || !haveSalvage)
         {
             // The missing-stall note is logged once per absence and re-armed only after both
@@ -115,16 +115,16 @@ internal static class Buyer
                 _stallMissingReported = true;
                 var missing = string.Join(", ", new[]
                 {
-                    haveSell ? null : "buyer.chest.sell",
-                    haveSalvage ? null : "buyer.chest.salvage",
+                    haveSell ? null : BuyerRoles.SellChest,
+                    haveSalvage ? null : BuyerRoles.SalvageChest,
                 }.Where(r => r != null));
                 Plugin.Log.LogInfo($"Скупщик: в Чертоге славы (Portal Hall 0.2.3) не найдено: {missing} — жду.");
             }
         }
         else _stallMissingReported = false;
 
-        stalls.TryGetValue("buyer.sign.sell", out var signSell);
-        stalls.TryGetValue("buyer.sign.salvage", out var signSalvage);
+        stalls.TryGetValue(BuyerRoles.SellSign, out var signSell);
+        stalls.TryGetValue(BuyerRoles.SalvageSign, out var signSalvage);
         // Signs are refreshed every tick, even when a chest is missing, so changed limits or
         // period length show up without a restart.
         Stall.SetSign(signSell, BuyerTexts.SellSign(Plugin.CoinLimit.Value, Plugin.ResetHours.Value));

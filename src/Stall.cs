@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using JunkBuyer.Core;
 using UnityEngine;
 
 namespace JunkBuyer
@@ -31,7 +32,7 @@ namespace JunkBuyer
                 string r = z.GetString(RoleKey, "");
                 // If two objects carry the same role, the first one found wins and the rest are
                 // ignored.
-                if (r.StartsWith("buyer.", StringComparison.Ordinal) && !map.ContainsKey(r)) map[r] = z;
+                if (r.StartsWith(BuyerRoles.Prefix, StringComparison.Ordinal) && !map.ContainsKey(r)) map[r] = z;
             }
             return map;
         }
