@@ -29,7 +29,7 @@ internal static class Buyer
         _prices = prices;
         _excluded = excluded;
         _metals = metals;
-        var dir = Path.Combine(Paths.ConfigPath, "elralix.JunkBuyer");
+        var dir = Path.Combine(Paths.ConfigPath, Plugin.Guid);
         Directory.CreateDirectory(dir);
         var name = string.Concat(ZNet.instance.GetWorldName().Split(Path.GetInvalidFileNameChars()));
         _path = Path.Combine(dir, name + ".daily");
@@ -427,7 +427,7 @@ internal static class Buyer
     /// Команда из файла в папке настроек: файл читается и удаляется, ответ уходит в журнал.
     public static void CheckCommand()
     {
-        var path = Path.Combine(Paths.ConfigPath, "elralix.JunkBuyer.command");
+        var path = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".command");
         if (!File.Exists(path)) return;
         string line;
         try
