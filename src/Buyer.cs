@@ -80,8 +80,8 @@ internal static class Buyer
             last.Id = id; last.Name = name; d = last;
             return true;
         }
-        if (!Stall.Depositor(chest, out var o, out var pid, out var onm)) return false;
-        d = new Depositor { Id = o, PlayerId = pid, Name = onm };
+        if (!Stall.Depositor(chest, out var depositorId, out var playerId, out var playerName)) return false;
+        d = new Depositor { Id = depositorId, PlayerId = playerId, Name = playerName };
         // Remembered per chest so the owned-chest branch above has someone to fall back on.
         Last[chest.m_uid] = d;
         return true;
@@ -175,10 +175,10 @@ internal static class Buyer
         // ledger entry back exactly as it was.
         var coins0 = entry.Coins;
         var salvaged0 = entry.Salvaged;
-        Outcome busy;
+        Outcome outcome;
         try
         {
-            busy = selling ? Sell(inventory, entry) : Salvage(inventory, entry);
+            outcome = selling ? Sell(inventory, entry) : Salvage(inventory, entry);
         }
         catch
         {
@@ -186,7 +186,7 @@ internal static class Buyer
             entry.Salvaged = salvaged0;
             throw;
         }
-        if (busy.Items > 0)
+        if (outcome.Items > 0)
         {
             // Сундук возвращается только ПОСЛЕ счёта: иначе то, что было видно игроку,
             // могло бы исчезнуть без учёта — и в обратном порядке монеты без вещей.
@@ -198,24 +198,24 @@ internal static class Buyer
             }
             Stall.Save(chest, inventory);
             Plugin.Log.LogInfo(selling
-                ? $"Скупщик: {name} ({sender}) продал {busy.Items} за {busy.Coins} монет; " +
+                ? $"Скупщик: {name} ({sender}) продал {outcome.Items} за {outcome.Coins} монет; " +
                   $"за период {entry.Coins}/{Plugin.CoinLimit.Value}."
-                : $"Скупщик: {name} ({sender}) разобрал {busy.Items} → {string.Join(", ", busy.Metal.Select(m => m.Value + " " + m.Key))}; " +
+                : $"Скупщик: {name} ({sender}) разобрал {outcome.Items} → {string.Join(", ", outcome.Metal.Select(m => m.Value + " " + m.Key))}; " +
                   $"за период {entry.Salvaged}/{Plugin.SalvageLimit.Value}.");
         }
 
         var lines = new List<string>();
-        if (busy.Items > 0)
+        if (outcome.Items > 0)
         {
             lines.Add(selling
-                ? BuyerTexts.Sold(busy.Items, busy.Coins, Plugin.CoinLimit.Value - entry.Coins)
-                : BuyerTexts.Salvaged(busy.Items, string.Join(", ",
-                    busy.Metal.Select(m => m.Value + " " + ItemNames.Of(m.Key))),
+                ? BuyerTexts.Sold(outcome.Items, outcome.Coins, Plugin.CoinLimit.Value - entry.Coins)
+                : BuyerTexts.Salvaged(outcome.Items, string.Join(", ",
+                    outcome.Metal.Select(m => m.Value + " " + ItemNames.Of(m.Key))),
                     Plugin.SalvageLimit.Value - entry.Salvaged));
         }
 
-        if (busy.Refusal != Refusal.None)
-            lines.Add(BuyerTexts.Refused(busy.Refusal, busy.RefusedItem, busy.RefusedDetail));
+        if (outcome.Refusal != Refusal.None)
+            lines.Add(BuyerTexts.Refused(outcome.Refusal, outcome.RefusedItem, outcome.RefusedDetail));
         if (lines.Count > 0) Stall.Message(from, string.Join("\n", lines));
 
         // Отказ отмечается как и выдача: иначе сундук перерабатывался бы в каждом тике.
@@ -316,15 +316,15 @@ internal static class Buyer
         var outcome = new Outcome();
 
         // Глобальные ключи мира: по ним металлам открываются порталы.
-        var avail = new HashSet<string>(ZoneSystem.instance.GetGlobalKeys());
+        var globalKeys = new HashSet<string>(ZoneSystem.instance.GetGlobalKeys());
 
         foreach (var item in inventory.GetAllItems().ToList())
         {
             var name = item.m_dropPrefab != null ? item.m_dropPrefab.name : "";
             // Снимок до разбора: откат возвращает сумку такой, какой она была.
             var before = Stall.Snapshot(inventory);
-            var used = entry.Salvaged;
-            var out0 = outcome.Items;
+            var salvaged0 = entry.Salvaged;
+            var items0 = outcome.Items;
             var metal0 = new Dictionary<string, int>(outcome.Metal);
             try
             {
@@ -346,19 +346,19 @@ internal static class Buyer
                     cost[prefab] = (cost.TryGetValue(prefab, out var c) ? c : 0)
                         + SalvageRules.Spent(r.GetAmount, item.m_quality);
             }
-            var shred = cost.ToDictionary(p => p.Key,
+            var yields = cost.ToDictionary(p => p.Key,
                 p => SalvageRules.Yield(p.Value, Plugin.SalvageFraction.Value));
 
             // Portal state comes from global keys read once before the loop, so every item in one
             // pass sees the same keys.
-            var open = PortalOpen(avail);
+            var open = PortalOpen(globalKeys);
 
-            var refused = SalvageRules.Check(stackable, container, shred, open);
+            var refused = SalvageRules.Check(stackable, container, yields, open);
             switch (refused)
             {
                 case Refusal.PortalClosed:
                     outcome.Refuse(refused, item,
-                        ItemNames.Of(SalvageRules.FirstClosed(shred, open)));
+                        ItemNames.Of(SalvageRules.FirstClosed(yields, open)));
                     break;
                 case Refusal.None:
                     // Лимит и сумка проверяются только там, где вещь разбирается взаправду:
@@ -370,7 +370,7 @@ internal static class Buyer
                     }
                     inventory.RemoveItem(item);
                     // Руды кладутся до счета: вещь не засчитывается, пока они не все лежат.
-                    if (!shred.Where(y => y.Value > 0)
+                    if (!yields.Where(y => y.Value > 0)
                             .All(y => Stall.AddAll(inventory, ObjectDB.instance.GetItemPrefab(y.Key), y.Value)))
                     {
                         // Не влезла руда — вещь остается, откат того, что влезло раньше:
@@ -383,7 +383,7 @@ internal static class Buyer
                     }
                     entry.Salvaged++;
                     outcome.Items++;
-                    foreach (var m in shred.Where(y => y.Value > 0))
+                    foreach (var m in yields.Where(y => y.Value > 0))
                         outcome.Metal[m.Key] = (outcome.Metal.TryGetValue(m.Key, out var v) ? v : 0) + m.Value;
                     break;
                 default:
@@ -394,7 +394,7 @@ internal static class Buyer
             catch (Exception e)
             {
                 Stall.Restore(inventory, before);
-                entry.Salvaged = used; outcome.Items = out0;
+                entry.Salvaged = salvaged0; outcome.Items = items0;
                 outcome.Metal.Clear();
                 // The metal totals are rebuilt from the copy made before this item, so the report
                 // matches the restored inventory.

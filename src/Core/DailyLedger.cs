@@ -76,12 +76,12 @@ namespace JunkBuyer.Core
             for (int i = 1; i < lines.Length; i++)
             {
                 string[] row = lines[i].Split('\t');
-                int coins, returned;
+                int coins, salvaged;
                 if (row.Length != 4 || row[0] == "" || !int.TryParse(row[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out coins)
-                    || !int.TryParse(row[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out returned))
+                    || !int.TryParse(row[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out salvaged))
                     throw new FormatException("строка " + (i + 1));
                 // A repeated id keeps the last row.
-                l.Players[row[0]] = new LedgerEntry { Coins = coins, Salvaged = returned, Name = row[3] };
+                l.Players[row[0]] = new LedgerEntry { Coins = coins, Salvaged = salvaged, Name = row[3] };
             }
             return l;
         }
