@@ -115,7 +115,7 @@ namespace JunkBuyer
         {
             var warnings = new List<string>();
             // Ordinal keys: item names must match prefab names exactly, case included.
-            var catalog = new Dictionary<string, int>(System.StringComparer.Ordinal);
+            var catalog = new Dictionary<string, int>(StringComparer.Ordinal);
             foreach (Price p in PriceList.Parse(Catalog.Value, warnings))
             {
                 // Names unknown to the object database are dropped here so Buyer never quotes or
@@ -133,19 +133,19 @@ namespace JunkBuyer
             // Metals and exclusions are filtered the same way: unknown names are logged and left
             // out rather than failing the start.
             var metals = new HashSet<string>(
-                Core.Metals.Parse(MetalList.Value).Where(m =>
+                Metals.Parse(MetalList.Value).Where(m =>
                 {
                     bool ok = ObjectDB.instance.GetItemPrefab(m) != null;
                     if (!ok) Log.LogWarning($"Скупщик: металла {m} нет в игре — пропущен.");
                     return ok;
-                }), System.StringComparer.Ordinal);
+                }), StringComparer.Ordinal);
             var excluded = new HashSet<string>(
                 PriceList.ParseNames(Excluded.Value).Where(n =>
                 {
                     bool ok = ObjectDB.instance.GetItemPrefab(n) != null;
                     if (!ok) Log.LogWarning($"Скупщик: Excluded — предмета {n} нет в игре, пропущен.");
                     return ok;
-                }), System.StringComparer.Ordinal);
+                }), StringComparer.Ordinal);
             // Item names are loaded before Buyer so Buyer.Load can use them.
             ItemNames.Load();
             Buyer.Load(catalog, excluded, metals);

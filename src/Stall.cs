@@ -13,7 +13,7 @@ namespace JunkBuyer
         /// ZDO key carrying a role string; only values starting with "buyer." are picked up below.
         /// </summary>
         private const string RoleKey = "elralix.PortalHall.role";
-        private static readonly System.Collections.Generic.List<ZDO> Found = new System.Collections.Generic.List<ZDO>();
+        private static readonly List<ZDO> Found = new List<ZDO>();
         /// <summary>
         /// Fixed world position of the hall; only the zone containing it is searched.
         /// </summary>
